@@ -258,7 +258,10 @@ namespace WebRepSyncService
                     { "sql_user", _sqlUser },
                     { "sql_password", _sqlPassword },
                     { "sql_sync_interval_minutes", _sqlSyncIntervalMinutes },
-                    { "sql_sync_mode", _sqlSyncMode }
+                    { "sql_sync_mode", _sqlSyncMode },
+                    { "rk7_ref_url", _rk7RefServerUrl },
+                    { "rk7_ref_user", _rk7RefUser },
+                    { "rk7_ref_password", _rk7RefPassword }
                 };
 
                 var serializer = new JavaScriptSerializer();
