@@ -25,6 +25,8 @@ if [ ! -f run/sync_config.json ]; then
 EOF
 fi
 
+[ -f run/cardbase.json ] || cp stubs/CscSyncWorker/sample_cardbase.json run/cardbase.json
+
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 mono stubs/HorecaCloud/bin/Debug/HorecaCloud.exe 8000 "$api_key" "$root/run/cloud" > run/cloud.log 2>&1 &

@@ -89,7 +89,7 @@ namespace WebRepSyncService
                     string card = payload.ContainsKey("card_number") ? Convert.ToString(payload["card_number"]) : (payload.ContainsKey("card") ? Convert.ToString(payload["card"]) : "");
                     workerArgs += " --mode get_card --card " + EscapeArg(card);
                 }
-                else if (action == "upsert_card")
+                else if (action == "upsert_card" || action == "set_status")
                 {
                     // Each field below accepts a preferred key and an alias. The first one present
                     // wins, and a field with neither key is left out, so the worker only receives

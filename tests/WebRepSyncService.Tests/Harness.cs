@@ -158,6 +158,12 @@ public sealed class Service : IDisposable
 
     public string ReadFile(string name) => File.ReadAllText(Path.Combine(Dir, name));
 
+    /// <summary>Puts the card base that stubs/CscSyncWorker ships (or the given one) in the service's folder.</summary>
+    public void WriteCardBase(string json = null) => File.WriteAllText(Path.Combine(Dir, "cardbase.json"),
+        json ?? File.ReadAllText(Path.Combine(Build.Stubs, "CscSyncWorker", "sample_cardbase.json")));
+
+    public JsonElement CardBase() => Build.Json(ReadFile("cardbase.json"));
+
     public JsonElement SavedConfig() => Build.Json(ReadFile("sync_config.json"));
 
     public string Log()
