@@ -93,7 +93,7 @@ public sealed class Service : IDisposable
     public readonly Dictionary<string, object> Config;
     public Process Process;
 
-    public Service(Dictionary<string, object> config = null)
+    public Service(params Dictionary<string, object>[] settings)
     {
         Build.CopyDir(Build.ServiceOut, Dir);
         Config = new Dictionary<string, object>
@@ -104,7 +104,7 @@ public sealed class Service : IDisposable
             ["sql_server"] = "127.0.0.1," + Build.FreePort(),
             ["rk7_ref_url"] = $"http://127.0.0.1:{Build.FreePort()}/rk7api/v0/xmlinterface.xml",
         };
-        foreach (var kv in config ?? new()) Config[kv.Key] = kv.Value;
+        foreach (var kv in settings.SelectMany(d => d)) Config[kv.Key] = kv.Value;
     }
 
     public string ConfigFileName = "sync_config.json";
@@ -234,6 +234,43 @@ public sealed class Cloud : IDisposable
         Assert.True(Build.WaitFor(() => { result = Build.Json(File.ReadAllText(path)); return true; }, 5));
         return result;
     }
+
+    public void Dispose()
+    {
+        Build.Kill(process);
+        try { Directory.Delete(Dir, true); } catch { }
+    }
+}
+
+/// <summary>The RK7 SQL Server and XML interface stand-in (stubs/Rk7Server) over SQLite files of its own.</summary>
+public sealed class Rk7 : IDisposable
+{
+    static readonly string Stub = Path.Combine(Build.Stubs, "Rk7Server");
+    public readonly int TdsPort = Build.FreePort(), XmlPort = Build.FreePort();
+    public readonly string Dir = Build.TempDir();
+    readonly Process process;
+
+    /// <summary>Starts with database RK7 holding the schema and, when asked, the sample data.</summary>
+    public Rk7(bool sampleData = true)
+    {
+        Load("RK7", sampleData ? new[] { "schema.sql", "sample_data.sql" } : new[] { "schema.sql" });
+        process = Build.Start(Path.Combine(Stub, "bin", "Debug", "Rk7Server.exe"), $"{TdsPort} {XmlPort} \"{Dir}\" sa sql-pw HTTP_USER xml-pw RK7", Dir);
+        Assert.True(Build.WaitFor(() => { using var c = new TcpClient("127.0.0.1", TdsPort); return true; }), "the RK7 stand-in did not start");
+    }
+
+    /// <summary>Runs the stand-in's own scripts into database NAME.</summary>
+    public void Load(string name, params string[] scripts)
+    {
+        string args = $"--load \"{Path.Combine(Dir, name + ".db")}\" " + string.Join(" ", scripts.Select(s => $"\"{Path.Combine(Stub, s)}\""));
+        using var p = Build.Start(Path.Combine(Stub, "bin", "Debug", "Rk7Server.exe"), args, Dir);
+        Assert.True(p.WaitForExit(30000) && p.ExitCode == 0);
+    }
+
+    public Dictionary<string, object> Settings() => new()
+    {
+        ["sql_server"] = "127.0.0.1," + TdsPort, ["sql_database"] = "RK7", ["sql_user"] = "sa", ["sql_password"] = "sql-pw",
+        ["rk7_ref_url"] = $"http://127.0.0.1:{XmlPort}/rk7api/v0/xmlinterface.xml", ["rk7_ref_user"] = "HTTP_USER", ["rk7_ref_password"] = "xml-pw",
+    };
 
     public void Dispose()
     {

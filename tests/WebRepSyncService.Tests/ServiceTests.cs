@@ -15,7 +15,7 @@ public class ServiceTests
     [Fact]
     public void ConsoleStartReadsFallbackConfigWithAliasesServesPanelAndStopsOnEnter()
     {
-        using var svc = new Service(new()
+        using var svc = new Service(new Dictionary<string, object>
         {
             ["restaurant_id"] = "REST_T", ["language"] = "en", ["server_host"] = "cards.local", ["server_port"] = 4000,
             ["web_url"] = "http://127.0.0.1:1/api/loyalty/sync-cards", ["sql_database"] = "DB_T",
