@@ -55,7 +55,7 @@ public static class Build
         return false;
     }
 
-    /// <summary>Starts mono (or another program) with the given arguments, output drained in the background.</summary>
+    /// <summary>Runs a built .exe under mono with stubs/ first on PATH, its output drained in the background.</summary>
     public static Process Start(string exe, string args, string workDir, bool stdin = false)
     {
         var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
