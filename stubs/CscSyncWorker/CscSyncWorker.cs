@@ -35,11 +35,11 @@ namespace CscSyncWorker
             var opts = new Dictionary<string, string>();
             for (int i = 0; i + 1 < args.Length; i += 2)
                 opts[args[i].TrimStart('-')] = args[i + 1];
-            string mode = opts.ContainsKey("mode") ? opts["mode"] : null;
+            string mode = Get(opts, "mode");
 
             var cardBase = LoadBase();
-            string user = opts.ContainsKey("user") ? opts["user"] : "";
-            if (user != (string)cardBase["user"] || (opts.ContainsKey("pwd") ? opts["pwd"] : "") != (string)cardBase["password"])
+            string user = Get(opts, "user") ?? "";
+            if (user != (string)cardBase["user"] || (Get(opts, "pwd") ?? "") != (string)cardBase["password"])
                 return Fail(mode, $"Login failed for user '{user}' on {Get(opts, "server")}:{Get(opts, "port")}");
 
             if (mode == null)

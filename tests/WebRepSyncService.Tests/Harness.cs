@@ -55,8 +55,8 @@ public static class Build
         return false;
     }
 
-    /// <summary>Runs a built .exe under mono with stubs/ first on PATH, its output drained in the background.</summary>
-    public static Process Start(string exe, string args, string workDir, bool stdin = false)
+    /// <summary>Runs a built .exe under mono with stubs/ first on PATH; its output is drained in the background unless the caller reads it.</summary>
+    public static Process Start(string exe, string args, string workDir, bool stdin = false, bool readOutput = false)
     {
         var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
         {
@@ -68,10 +68,11 @@ public static class Build
         };
         psi.Environment["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
         var p = Process.Start(psi);
-        p.OutputDataReceived += (_, _) => { };
         p.ErrorDataReceived += (_, _) => { };
-        p.BeginOutputReadLine();
         p.BeginErrorReadLine();
+        if (readOutput) return p;
+        p.OutputDataReceived += (_, _) => { };
+        p.BeginOutputReadLine();
         return p;
     }
 
@@ -111,11 +112,13 @@ public sealed class Service : IDisposable
 
     public Service Start()
     {
-        File.WriteAllText(Path.Combine(Dir, ConfigFileName), JsonSerializer.Serialize(Config));
+        WriteConfig();
         Process = Build.Start(Path.Combine(Dir, "WebRepSyncService.exe"), "--console", Dir, stdin: true);
         Assert.True(Build.WaitFor(() => Get("/api/status").Status == 200), "the panel did not answer");
         return this;
     }
+
+    public void WriteConfig() => File.WriteAllText(Path.Combine(Dir, ConfigFileName), JsonSerializer.Serialize(Config));
 
     /// <summary>Writes the newline that stops the console run and waits for the exit.</summary>
     public void Stop()
@@ -128,13 +131,8 @@ public sealed class Service : IDisposable
     /// <summary>Runs a one-shot command (--version, --test-web, ...) and returns what it prints.</summary>
     public string Run(string args)
     {
-        File.WriteAllText(Path.Combine(Dir, ConfigFileName), JsonSerializer.Serialize(Config));
-        var psi = new ProcessStartInfo("mono", "WebRepSyncService.exe " + args)
-        {
-            WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-        };
-        psi.Environment["PATH"] = Build.Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
-        using var p = Process.Start(psi);
+        WriteConfig();
+        using var p = Build.Start(Path.Combine(Dir, "WebRepSyncService.exe"), args, Dir, readOutput: true);
         string output = p.StandardOutput.ReadToEnd();
         Assert.True(p.WaitForExit(120000));
         return output;

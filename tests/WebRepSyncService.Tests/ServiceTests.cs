@@ -95,7 +95,7 @@ public class ServiceTests
     public void ServiceModeServesStatusAndStopsOnKill()
     {
         using var svc = new Service();
-        File.WriteAllText(Path.Combine(svc.Dir, "sync_config.json"), System.Text.Json.JsonSerializer.Serialize(svc.Config));
+        svc.WriteConfig();
         string lockFile = Path.Combine(svc.Dir, "service.lock");
         var psi = new ProcessStartInfo("mono-service", $"--no-daemon -l:{lockFile} WebRepSyncService.exe")
         {
