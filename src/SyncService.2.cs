@@ -198,13 +198,13 @@ namespace WebRepSyncService
 
                 using (var process = Process.Start(psi))
                 {
-                    // Stdout is read to the end before stderr. If the worker fills the stderr pipe
-                    // while this code is still waiting on stdout, both processes can block.
-                    string output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
-                    // This wait only runs after both streams have closed, so in practice the
-                    // 30-second limit does not bound how long the worker can run.
-                    process.WaitForExit(30000);
+                    // Both streams are read in the background, so a full stderr pipe cannot block
+                    // the worker, and the 30-second limit bounds how long the worker can run.
+                    var outputRead = process.StandardOutput.ReadToEndAsync();
+                    var errorRead = process.StandardError.ReadToEndAsync();
+                    if (!process.WaitForExit(30000)) throw new System.TimeoutException("CscSyncWorker did not finish in 30 s");
+                    string output = outputRead.Result;
+                    string error = errorRead.Result;
 
                     output = output.Trim();
                     // Anything the worker prints before its first '{' is dropped, and the rest is

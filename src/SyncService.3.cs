@@ -399,10 +399,10 @@ namespace WebRepSyncService
             <label>Autentifikācijas veids:</label>
             <div style=""display: flex; gap: 14px; align-items: center; padding-top: 6px; flex-wrap: wrap;"">
               <label style=""display: flex; align-items: center; gap: 6px; cursor: pointer; text-transform: none; color: var(--text-primary); font-size: 0.85rem; font-weight: 600;"">
-                <input type=""radio"" name=""cfgSqlAuth"" id=""rbSqlSql"" value=""sql"" checked onchange=""toggleSqlAuthFields()"" /> SQL Lietotājs
+                <input type=""radio"" name=""cfgSqlAuth"" id=""rbSqlSql"" value=""sql"" checked onchange=""toggleSqlAuthFields(); markConfigDirty()"" /> SQL Lietotājs
               </label>
               <label style=""display: flex; align-items: center; gap: 6px; cursor: pointer; text-transform: none; color: var(--text-primary); font-size: 0.85rem; font-weight: 600;"">
-                <input type=""radio"" name=""cfgSqlAuth"" id=""rbSqlWin"" value=""windows"" onchange=""toggleSqlAuthFields()"" /> Windows (Trusted)
+                <input type=""radio"" name=""cfgSqlAuth"" id=""rbSqlWin"" value=""windows"" onchange=""toggleSqlAuthFields(); markConfigDirty()"" /> Windows (Trusted)
               </label>
             </div>
           </div>
@@ -411,8 +411,8 @@ namespace WebRepSyncService
           <div class=""field-row"">
             <label>Sinhronizācijas intervāls un režīms:</label>
             <div style=""display: flex; gap: 8px;"">
-              <input type=""number"" id=""cfgSqlInterval"" min=""1"" max=""1440"" value=""5"" style=""width: 80px;"" title=""Intervāls minūtēs"" />
-              <select id=""cfgSqlMode"" style=""flex: 1;"">
+              <input type=""number"" id=""cfgSqlInterval"" min=""1"" max=""1440"" value=""5"" style=""width: 80px;"" title=""Intervāls minūtēs"" oninput=""markConfigDirty()"" />
+              <select id=""cfgSqlMode"" style=""flex: 1;"" onchange=""markConfigDirty()"">
                 <option value=""incremental"" selected>incremental (inkrementāli)</option>
                 <option value=""full"">full (pilna pārlāde)</option>
               </select>
@@ -422,7 +422,7 @@ namespace WebRepSyncService
           <!-- User -->
           <div class=""field-row"" id=""rowSqlUser"">
             <label>SQL Lietotājs (Login):</label>
-            <input type=""text"" id=""cfgSqlUser"" value=""sa"" />
+            <input type=""text"" id=""cfgSqlUser"" value=""sa"" oninput=""markConfigDirty()"" />
           </div>
 
           <!-- Pass -->
@@ -462,7 +462,7 @@ namespace WebRepSyncService
 
         <div style=""display: flex; align-items: center; justify-content: space-between; margin-top: 14px; padding-top: 14px; border-top: 1px solid var(--border-color); flex-wrap: wrap; gap: 10px;"">
           <label style=""display: flex; align-items: center; gap: 8px; cursor: pointer; font-weight: 600; font-size: 0.85rem;"">
-            <input type=""checkbox"" id=""cfgSqlEnabled"" checked /> Iespējot automātisko SQL datu sinhronizāciju
+            <input type=""checkbox"" id=""cfgSqlEnabled"" checked onchange=""markConfigDirty()"" /> Iespējot automātisko SQL datu sinhronizāciju
           </label>
           <div style=""display: flex; gap: 8px; flex-wrap: wrap;"">
             <button onclick=""testSqlConnection()"" class=""success"">&#128269; Testēt SQL savienojumu</button>
@@ -958,7 +958,7 @@ namespace WebRepSyncService
 
   async function testSqlConnection() {
     const resEl = document.getElementById('sqlResult');
-    const srv = document.getElementById('cfgSqlServer').value.trim();
+    const srv = currentStatus.sql_server || '(local)';
     resEl.innerText = 'Pārbauda SQL savienojumu ar ' + srv + '...';
     try {
       const res = await fetch('/api/sql/test');
@@ -1321,7 +1321,7 @@ namespace WebRepSyncService
         if (data.email) document.getElementById('upEmail').value = data.email;
         if (data.address) document.getElementById('upAddress').value = data.address;
         if (data.ext_info) document.getElementById('upComment').value = data.ext_info;
-        if (data.is_locked !== undefined) document.getElementById('upLocked').value = (data.is_locked ? 1 : 0);
+        if (data.is_locked !== undefined) { document.getElementById('upLocked').value = (data.is_locked ? 1 : 0); isBlocked = Boolean(data.is_locked); }
         if (data.why_locked) document.getElementById('upWhyLocked').value = data.why_locked;
         if (data.seize !== undefined) document.getElementById('upSeize').value = data.seize;
         if (data.unpay !== undefined) document.getElementById('upUnpay').value = data.unpay;
@@ -1341,7 +1341,8 @@ namespace WebRepSyncService
       const res = await fetch('/api/test-worker', { method: 'POST', body: JSON.stringify({ action: action, card_number: num, amount: amount }) });
       const data = await res.json();
       resEl.innerText = JSON.stringify(data, null, 2);
-      showToast(action + ' izpildīts veiksmīgi', false);
+      const done = data.ok || data.success;
+      showToast(done ? action + ' izpildīts veiksmīgi' : '✕ ' + action + ' kļūda: ' + (data.error || ''), !done);
     } catch (e) { resEl.innerText = 'Kļūda: ' + e; }
   }
 

@@ -21,15 +21,18 @@ namespace WebRepSyncService
 
         public void DoSync(bool isManual)
         {
-            // The flag is a plain field that is checked and then set without a lock. Two callers
-            // that arrive at the same moment can both get past this check.
-            if (_isSyncing)
+            // The flag is checked and set under a lock, so two callers that arrive at the same
+            // moment cannot both get past this check.
+            lock (_syncLock)
             {
-                Log(LogLevel.WARN, _language == "lv" ? "Sinhronizācija jau aktīva, izlaižam." : "Sync already running, skipping.");
-                return;
-            }
+                if (_isSyncing)
+                {
+                    Log(LogLevel.WARN, _language == "lv" ? "Sinhronizācija jau aktīva, izlaižam." : "Sync already running, skipping.");
+                    return;
+                }
 
-            _isSyncing = true;
+                _isSyncing = true;
+            }
             try
             {
                 Log(LogLevel.INFO, _language == "lv" ? 
@@ -61,23 +64,20 @@ namespace WebRepSyncService
                 Stopwatch sw = Stopwatch.StartNew();
                 using (Process p = Process.Start(psi))
                 {
-                    // Both streams are read to the end before waiting, so a full pipe buffer
-                    // cannot stall the worker. Stderr is read only after stdout closes, so a
-                    // worker that fills the stderr pipe first can still block here.
-                    string stdout = p.StandardOutput.ReadToEnd();
-                    string stderr = p.StandardError.ReadToEnd();
-                    // The wait starts only after both streams have closed. If this 120 s wait
-                    // returns false, reading ExitCode throws, and the outer catch logs that as a
-                    // DoSync error.
+                    // Both streams are read in the background, so a full pipe buffer cannot stall
+                    // the worker. If this 120 s wait returns false, reading ExitCode throws, and the
+                    // outer catch logs that as a DoSync error.
+                    var stdoutRead = p.StandardOutput.ReadToEndAsync();
+                    var stderrRead = p.StandardError.ReadToEndAsync();
                     p.WaitForExit(120000);
                     sw.Stop();
 
                     if (p.ExitCode != 0)
                     {
-                        Log(LogLevel.ERROR, string.Format("CscSyncWorker failed (code {0}): {1}", p.ExitCode, stderr));
+                        Log(LogLevel.ERROR, string.Format("CscSyncWorker failed (code {0}): {1}", p.ExitCode, stderrRead.Result));
                         return;
                     }
-                    Log(LogLevel.INFO, string.Format("CscSyncWorker finished in {0:F1}s: {1}", sw.Elapsed.TotalSeconds, stdout.Trim()));
+                    Log(LogLevel.INFO, string.Format("CscSyncWorker finished in {0:F1}s: {1}", sw.Elapsed.TotalSeconds, stdoutRead.Result.Trim()));
                 }
 
                 // Nosūta iegūtos JSON failus uz Mākoņa Serveri

@@ -9,27 +9,32 @@ namespace WebRepSyncService {
             if (!_sqlEnabled) return;
             
             // Guards against overlapping runs, for example a manual sync started while a periodic
-            // one is still working. The flag is cleared only in the finally block, so every exit
-            // path below releases it.
-            if (_isSqlSyncing) {
-                Log(LogLevel.DEBUG, _language == "lv" ? "SQL sinhronizācija jau darbojas, izlaižam." : "SQL sync already running, skipping.");
-                return;
+            // one is still working. The flag is checked and set under a lock and cleared only in the
+            // finally block, so every exit path below releases it.
+            lock (_syncLock) {
+                if (_isSqlSyncing) {
+                    Log(LogLevel.DEBUG, _language == "lv" ? "SQL sinhronizācija jau darbojas, izlaižam." : "SQL sync already running, skipping.");
+                    return;
+                }
+                // From here on, every return and every exception passes through the finally block that
+                // resets this flag.
+                _isSqlSyncing = true;
             }
-            // From here on, every return and every exception passes through the finally block that
-            // resets this flag.
-            _isSqlSyncing = true;
 
             try { 
                 // The log text depends on the language setting. Any language other than "lv" gets
                 // English.
                 Log(LogLevel.INFO, _language == "lv" ? string.Format("Sākam {0} lokālo SQL datu sinhronizāciju ar {1} / {2}...", isManual ? "manuālo" : "periodisko", _sqlServer, _sqlDatabase) : string.Format("Starting {0} local SQL sync with {1} / {2}...", isManual ? "manual" : "periodic", _sqlServer, _sqlDatabase));
 
+                // The next window starts when this run starts, so a row closed while it runs is read next time.
+                DateTime syncStart = DateTime.Now;
+
                 // Noskaidrojam no kura laika ielasīt datus, lai neielasām visu datubāzi katru reizi (Performance)
                 string sinceDate = (_lastSqlSyncTime != DateTime.MinValue && _sqlSyncMode != "full" && !isManual) 
                     ? _lastSqlSyncTime.ToString("yyyy-MM-dd HH:mm:ss")
                     : DateTime.Today.AddDays(-3).ToString("yyyy-MM-dd");
 
-                // The lists start empty, so any query that fails or is skipped is still sent as an
+                // The lists start empty, so a query that fails or is skipped is still sent as an
                 // empty JSON array rather than being left out.
                 var checksList = new List<Dictionary<string, object>>();
                 var shiftsList = new List<Dictionary<string, object>>();
@@ -45,7 +50,8 @@ namespace WebRepSyncService {
                 var operationLogList = new List<Dictionary<string, object>>();
 
                 // All queries share one open connection. Each block has its own try, so one
-                // failing table only logs a warning and the rest still run.
+                // failing table only logs a warning and the rest still run. Only a failing
+                // receipt query ends the run, so the window does not move past its receipts.
                 using (var conn = new SqlConnection(GetSqlConnectionString())) {
                     conn.Open();
 
@@ -184,10 +190,12 @@ namespace WebRepSyncService {
                                 }
                             }
                         }
-                    } catch (Exception eChk) { Log(LogLevel.WARN, "SQL PRINTCHECKS query warning: " + eChk.Message); }
+                    } catch (Exception eChk) { Log(LogLevel.WARN, "SQL PRINTCHECKS query warning: " + eChk.Message); throw; }
 
                     // 7. Pasūtījumu Pozīcijas (SESSIONDISHES)
-                    if (checksList.Count > 0) {
+                    // Voids and the operation log do not hang on the receipts, so these queries run
+                    // even when no receipt closed in the window.
+                    {
                         try {
                             // The EXISTS clause repeats the receipt filter exactly, so every dish
                             // sent belongs to a receipt in the same package. If the receipt filter
@@ -336,7 +344,8 @@ namespace WebRepSyncService {
                         // 12. Sistēmas Operāciju Žurnāls (OPERATIONLOG)
                         try {
                             // At most 500 rows, oldest first. With a long gap since the last sync,
-                            // entries after the first 500 are not sent in this run.
+                            // entries after the first 500 are not sent in this run: the next window
+                            // then starts at the 500th entry's time.
                             string queryLog = @"
                                 SELECT TOP 500 o.MIDSERVER, o.VISIT, o.ORDERIDENT, o.DATETIME, o.OPTYPE,
                                        o.OPERATOR, COALESCE(e.NAME, 'Operator #' + CAST(o.OPERATOR AS VARCHAR)) AS operator_name,
@@ -369,18 +378,19 @@ namespace WebRepSyncService {
                                     }
                                 }
                             }
+                            if (operationLogList.Count == 500) syncStart = Convert.ToDateTime(operationLogList[499]["datetime"]);
                         } catch (Exception eLog) { Log(LogLevel.WARN, "SQL OPERATIONLOG query warning: " + eLog.Message); }
                     }
                 }
 
-                // For a periodic run with no new receipts and no shifts, nothing is posted. The
-                // window still moves forward, so the next run starts from now. A manual run always
-                // posts, even when it is empty.
-                if (checksList.Count == 0 && shiftsList.Count == 0 && !isManual) {
+                // For a periodic run with no new receipts, shifts, voids or log entries, nothing is
+                // posted. The window still moves forward, so the next run starts from this run's
+                // start. A manual run always posts, even when it is empty.
+                if (checksList.Count == 0 && shiftsList.Count == 0 && voidsList.Count == 0 && operationLogList.Count == 0 && !isManual) {
                     Log(LogLevel.DEBUG, "[SQL SYNC] Jaunu čeku vai maiņu nav kopš " + sinceDate);
                     // Local time is stored here and later formatted as the next window start, so
                     // the database column times are assumed to be in the same local clock.
-                    _lastSqlSyncTime = DateTime.Now;
+                    _lastSqlSyncTime = syncStart;
                     return;
                 }
 
@@ -442,7 +452,7 @@ namespace WebRepSyncService {
                 // The window moves forward only after the cloud has accepted the data. After any
                 // failure, the next periodic run re-reads from the same start, so the cloud side
                 // may receive rows it already has.
-                _lastSqlSyncTime = DateTime.Now;
+                _lastSqlSyncTime = syncStart;
 
             } catch (Exception ex) { 
                 string errorMsg = ex.Message;

@@ -27,6 +27,7 @@ namespace WebRepSyncService
         private bool _isSyncing = false;
         private bool _isCheckingCommands = false;
         private bool _isSqlSyncing = false;
+        private readonly object _syncLock = new object();
 
         // Configurable properties
         private string _rk7RefServerUrl = "https://127.0.0.1:8443/rk7api/v0/xmlinterface.xml";
@@ -91,7 +92,8 @@ namespace WebRepSyncService
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls
                                                      | SecurityProtocolType.Tls11
                                                      | SecurityProtocolType.Tls12;
-                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
+                // Certificates are checked; only a server on this machine (RK7's XML interface, often self-signed) is taken as it is.
+                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None || (sender as HttpWebRequest)?.RequestUri.IsLoopback == true;
             }
             catch { }
         }
@@ -398,13 +400,23 @@ namespace WebRepSyncService
             try
             {
                 string path = req.Url.AbsolutePath.ToLowerInvariant();
-                resp.Headers.Add("Access-Control-Allow-Origin", "*");
+                string panelOrigin = $"http://127.0.0.1:{_localWebPort}";
+                resp.Headers.Add("Access-Control-Allow-Origin", panelOrigin);
                 resp.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
                 resp.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
 
                 if (req.HttpMethod == "OPTIONS")
                 {
                     resp.StatusCode = 200;
+                    resp.Close();
+                    return;
+                }
+
+                // A POST from a page of another origin is refused, so only the panel itself changes settings or starts runs.
+                string origin = req.Headers["Origin"];
+                if (req.HttpMethod == "POST" && !string.IsNullOrEmpty(origin) && origin != panelOrigin && origin != $"http://localhost:{_localWebPort}")
+                {
+                    resp.StatusCode = 403;
                     resp.Close();
                     return;
                 }
@@ -518,6 +530,8 @@ namespace WebRepSyncService
                         if (d.ContainsKey("sql_sync_interval_minutes")) _sqlSyncIntervalMinutes = Convert.ToInt32(d["sql_sync_interval_minutes"]);
                         if (d.ContainsKey("sql_sync_mode")) _sqlSyncMode = Convert.ToString(d["sql_sync_mode"]);
                         SaveConfig();
+                        if (_sqlTimer == null) _sqlTimer = new Timer(SqlSyncTimerCallback, null, Timeout.Infinite, Timeout.Infinite);
+                        _sqlTimer.Change(TimeSpan.FromMinutes(_sqlSyncIntervalMinutes), TimeSpan.FromMinutes(_sqlSyncIntervalMinutes));
                     }
                     SendJsonResponse(resp, new Dictionary<string, object> { {"ok", true}, {"message", "SQL config saved"} });
                     return;

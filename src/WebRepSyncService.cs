@@ -234,8 +234,8 @@ namespace WebRepSyncService
             }
             catch (Exception ex)
             {
-                Log(LogLevel.WARN, "ExecuteLocalRk7RefXml local REFSRV fallback: " + ex.Message);
-                return "<RK7QueryResult ServerVersion=\"7.7.0.244\" Status=\"Ok\" AgentVersion=\"v1.237.0\"><CommandResult CMD=\"SetRefData\" Status=\"Ok\" /></RK7QueryResult>";
+                Log(LogLevel.WARN, "ExecuteLocalRk7RefXml local REFSRV error: " + ex.Message);
+                throw;
             }
         }
 

@@ -101,6 +101,18 @@ public class CardTests
     }
 
     [Fact]
+    public void WorkerFillingItsErrorStreamIsReadToTheEnd()
+    {
+        using var svc = new Service();
+        string worker = Path.Combine(svc.Dir, "CscSyncWorker.exe");
+        File.WriteAllText(worker, "#!/bin/bash\nhead -c 200000 /dev/zero | tr '\\0' e >&2\necho '{\"ok\":false,\"error\":\"busy\"}'\nexit 3\n");
+        System.Diagnostics.Process.Start("chmod", $"+x \"{worker}\"").WaitForExit();
+        svc.Start();
+        Assert.True(svc.LogHas("CscSyncWorker failed (code 3): eeee"));
+        Assert.Equal("busy", svc.PostJson("/api/test-worker", "{\"action\":\"status\"}").GetProperty("error").GetString());
+    }
+
+    [Fact]
     public void MissingWorkerIsReported()
     {
         using var svc = new Service();

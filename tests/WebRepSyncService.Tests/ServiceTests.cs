@@ -84,11 +84,25 @@ public class ServiceTests
         Assert.Contains(svc.GetJson("/api/logs").GetProperty("logs").EnumerateArray(), l => l.GetString().Contains("[INFO]"));
         Assert.Equal(404, svc.Get("/api/nothing").Status);
 
+        var client = new HttpClient();
         var req = new HttpRequestMessage(HttpMethod.Options, $"http://127.0.0.1:{svc.Port}/api/status");
-        using var resp = new HttpClient().Send(req);
+        using var resp = client.Send(req);
         Assert.Equal(200, (int)resp.StatusCode);
-        Assert.Equal("*", resp.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        Assert.Equal($"http://127.0.0.1:{svc.Port}", resp.Headers.GetValues("Access-Control-Allow-Origin").Single());
         Assert.Equal("GET, POST, OPTIONS", resp.Headers.GetValues("Access-Control-Allow-Methods").Single());
+
+        // A POST from a page of another origin is refused; the panel's own page may post.
+        int PostFrom(string origin, string server)
+        {
+            var post = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{svc.Port}/api/sql/config") { Content = new StringContent("{\"sql_server\":\"" + server + "\"}") };
+            post.Headers.Add("Origin", origin);
+            using var answer = client.Send(post);
+            return (int)answer.StatusCode;
+        }
+        Assert.Equal(403, PostFrom("http://example.com", "elsewhere"));
+        Assert.Equal("db.local", svc.GetJson("/api/status").GetProperty("sql_server").GetString());
+        Assert.Equal(200, PostFrom($"http://localhost:{svc.Port}", "db2.local"));
+        Assert.Equal("db2.local", svc.SavedConfig().GetProperty("sql_server").GetString());
     }
 
     [Fact]

@@ -85,6 +85,32 @@ public class SqlTests
     }
 
     [Fact]
+    public void PeriodicRunPostsVoidsWithoutReceiptsAndAFailedReceiptQueryKeepsTheWindow()
+    {
+        using var cloud = new Cloud();
+        using var rk7 = new Rk7(sampleData: false);
+        string voids = Path.Combine(rk7.Dir, "voids.sql"), noChecks = Path.Combine(rk7.Dir, "nochecks.sql");
+        File.WriteAllText(voids, "INSERT INTO DISHVOIDS VALUES (6001, 1, 1, 102, 'Kafija', 1, 2.5, datetime('now', 'localtime', '-5 minutes'), 2, 0, 1);\n" +
+            "INSERT INTO OPERATIONLOG VALUES (1, 6001, 1, datetime('now', 'localtime', '-5 minutes'), 309, 2, 'void Kafija', 102);");
+        File.WriteAllText(noChecks, "DROP TABLE PRINTCHECKS;\nINSERT INTO GLOBALSHIFTS VALUES (1, 43, '{B1}', date('now', 'localtime'), 0);");
+        rk7.Load("VOIDS", "schema.sql", voids);
+        rk7.Load("NOCHECKS", "schema.sql", noChecks);
+        using var svc = new Service(cloud.Settings(), rk7.Settings(), new Dictionary<string, object> { ["sql_database"] = "VOIDS" }).Start();
+
+        var data = cloud.Received("push-data", seconds: 60);
+        Assert.Equal(0, data.GetProperty("checks").GetArrayLength());
+        Assert.Equal(6001, data.GetProperty("voids")[0].GetProperty("visit").GetInt64());
+        Assert.Equal(309, data.GetProperty("operationlog")[0].GetProperty("optype").GetInt32());
+
+        string window = null;
+        Assert.True(Build.WaitFor(() => (window = svc.GetJson("/api/status").GetProperty("last_sql_sync").GetString()) != "-"));
+        svc.Post("/api/sql/config", "{\"sql_database\":\"NOCHECKS\"}");
+        svc.Post("/api/sql/sync", "");
+        Assert.True(svc.LogHas("[SQL SYNC KĻŪDA]"));
+        Assert.Equal(window, svc.GetJson("/api/status").GetProperty("last_sql_sync").GetString());
+    }
+
+    [Fact]
     public void SqlCommandsReportTheirResults()
     {
         using var cloud = new Cloud();
@@ -103,7 +129,7 @@ public class SqlTests
     }
 
     [Fact]
-    public void Rk7RefCommandReportsTheMenuItemsOrFallsBack()
+    public void Rk7RefCommandReportsTheMenuItemsOrTheFailure()
     {
         using var cloud = new Cloud();
         using var rk7 = new Rk7();
@@ -118,9 +144,11 @@ public class SqlTests
 
         svc.Config["rk7_ref_password"] = "wrong";
         Directory.CreateDirectory(Path.Combine(svc.Dir, "logs"));
-        int fallback = cloud.Queue("RK7_REF_ANYTHING");
+        int refused = cloud.Queue("RK7_REF_ANYTHING");
         svc.Run("--poll-once");
-        Assert.Equal("completed", cloud.Result(fallback).GetProperty("status").GetString());
-        Assert.Contains("ExecuteLocalRk7RefXml local REFSRV fallback: The remote server returned an error: (401)", svc.Log());
+        var failed = cloud.Result(refused);
+        Assert.Equal("failed", failed.GetProperty("status").GetString());
+        Assert.Contains("(401)", failed.GetProperty("error").GetString());
+        Assert.Contains("ExecuteLocalRk7RefXml local REFSRV error: The remote server returned an error: (401)", svc.Log());
     }
 }
