@@ -375,7 +375,7 @@ namespace WebRepSyncService
                 SyncService svc = new SyncService();
                 svc.OnStart(args);
                 Console.WriteLine("======================================================================");
-                Console.WriteLine("  WebRepSyncService (v1.237.0) — INTERAKTĪVAIS TESTA REŽĪMS");
+                Console.WriteLine("  WebRepSyncService (" + SERVICE_VERSION + ") — INTERAKTĪVAIS TESTA REŽĪMS");
                 Console.WriteLine("  Lokālais diagnostikas panelis: http://127.0.0.1:8999/");
                 Console.WriteLine("  HORECA OS savienojums:        http://127.0.0.1:8000/");
                 Console.WriteLine("======================================================================");
