@@ -175,9 +175,9 @@ namespace WebRepSyncService {
                                         { "visit", Convert.ToInt64(reader["VISIT"]) },
                                         { "midserver", Convert.ToInt32(reader["MIDSERVER"]) },
                                         { "checknum", Convert.ToInt32(reader["CHECKNUM"]) },
-                                        { "closedatetime", reader["CLOSEDATETIME"] == DBNull.Value ? (string)null : Convert.ToDateTime(reader["CLOSEDATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
-                                        { "billdatetime", reader["BILLDATETIME"] == DBNull.Value ? (string)null : Convert.ToDateTime(reader["BILLDATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
-                                        { "drawerdatetime", reader["DRAWERDATETIME"] == DBNull.Value ? (string)null : Convert.ToDateTime(reader["DRAWERDATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
+                                        { "closedatetime", reader["CLOSEDATETIME"] == DBNull.Value ? null : Convert.ToDateTime(reader["CLOSEDATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
+                                        { "billdatetime", reader["BILLDATETIME"] == DBNull.Value ? null : Convert.ToDateTime(reader["BILLDATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
+                                        { "drawerdatetime", reader["DRAWERDATETIME"] == DBNull.Value ? null : Convert.ToDateTime(reader["DRAWERDATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
                                         { "ishift", reader["ISHIFT"] != DBNull.Value ? Convert.ToInt32(reader["ISHIFT"]) : 0 },
                                         { "icreator", reader["ICREATOR"] != DBNull.Value ? Convert.ToInt32(reader["ICREATOR"]) : 0 },
                                         { "prlistsum", reader["PRLISTSUM"] != DBNull.Value ? Convert.ToDouble(reader["PRLISTSUM"]) : 0.0 },
@@ -256,7 +256,7 @@ namespace WebRepSyncService {
                                             { "openname", reader["OPENNAME"] != DBNull.Value ? reader["OPENNAME"].ToString() : "" },
                                             { "quantity", reader["QUANTITY"] != DBNull.Value ? Convert.ToDouble(reader["QUANTITY"]) : 1.0 },
                                             { "prlistsum", reader["PRLISTSUM"] != DBNull.Value ? Convert.ToDouble(reader["PRLISTSUM"]) : 0.0 },
-                                            { "datetime", reader["DATETIME"] == DBNull.Value ? (string)null : Convert.ToDateTime(reader["DATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
+                                            { "datetime", reader["DATETIME"] == DBNull.Value ? null : Convert.ToDateTime(reader["DATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
                                             { "icreator", reader["ICREATOR"] != DBNull.Value ? Convert.ToInt32(reader["ICREATOR"]) : 0 },
                                             { "dbstatus", reader["DBSTATUS"] != DBNull.Value ? Convert.ToInt32(reader["DBSTATUS"]) : 0 },
                                             { "printcheckuni", reader["PRINTCHECKUNI"] != DBNull.Value ? Convert.ToInt64(reader["PRINTCHECKUNI"]) : 0L }
@@ -287,7 +287,7 @@ namespace WebRepSyncService {
                                             { "paymentname", reader["paymentname"] != DBNull.Value ? reader["paymentname"].ToString() : "Maksājums" },
                                             { "paysum", reader["paysum"] != DBNull.Value ? Convert.ToDouble(reader["paysum"]) : 0.0 },
                                             { "payfiscalsum", reader["payfiscalsum"] != DBNull.Value ? Convert.ToDouble(reader["payfiscalsum"]) : 0.0 },
-                                            { "datetime", reader["datetime"] == DBNull.Value ? (string)null : Convert.ToDateTime(reader["datetime"]).ToString("yyyy-MM-dd HH:mm:ss") }
+                                            { "datetime", reader["datetime"] == DBNull.Value ? null : Convert.ToDateTime(reader["datetime"]).ToString("yyyy-MM-dd HH:mm:ss") }
                                         });
                                     }
                                 }
@@ -295,7 +295,6 @@ namespace WebRepSyncService {
                         } catch (Exception ePay) { Log(LogLevel.WARN, "SQL PAYMENTS query warning: " + ePay.Message); }
 
                         // 10. Atlaides (DISCPARTS)
-                        discountsList = new List<Dictionary<string, object>>();
                         try {
                             string queryDiscounts = @"
                                 SELECT dp.VISIT, dp.MIDSERVER, dp.SIFR, dp.SUM
@@ -319,7 +318,6 @@ namespace WebRepSyncService {
                         } catch (Exception eDisc) { Log(LogLevel.WARN, "SQL DISCPARTS query warning: " + eDisc.Message); }
 
                         // 11. Pasūtījumi (ORDERS)
-                        ordersList = new List<Dictionary<string, object>>();
                         try {
                             string queryOrders = @"
                                 SELECT o.VISIT, o.MIDSERVER, o.TABLEID
@@ -359,21 +357,16 @@ namespace WebRepSyncService {
                                 cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
                                 using (var reader = cmd.ExecuteReader()) {
                                     while (reader.Read()) {
-                                        var opTypeInt = reader["OPTYPE"] != DBNull.Value ? Convert.ToInt32(reader["OPTYPE"]) : 0;
-                                        var parameter = reader["PARAMETER"] != DBNull.Value ? reader["PARAMETER"].ToString() : "";
-                                        var sifrInt = reader["SIFR"] != DBNull.Value ? Convert.ToInt32(reader["SIFR"]) : 0;
-                                        var operatorName = reader["operator_name"] != DBNull.Value ? reader["operator_name"].ToString() : "";
-
                                         operationLogList.Add(new Dictionary<string, object> {
                                             { "midserver", reader["MIDSERVER"] != DBNull.Value ? Convert.ToInt32(reader["MIDSERVER"]) : 0 },
                                             { "visit", reader["VISIT"] != DBNull.Value ? Convert.ToInt64(reader["VISIT"]) : 0L },
                                             { "orderident", reader["ORDERIDENT"] != DBNull.Value ? Convert.ToInt32(reader["ORDERIDENT"]) : 0 },
-                                            { "datetime", reader["DATETIME"] == DBNull.Value ? (string)null : Convert.ToDateTime(reader["DATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
-                                            { "optype", opTypeInt },
+                                            { "datetime", reader["DATETIME"] == DBNull.Value ? null : Convert.ToDateTime(reader["DATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
+                                            { "optype", reader["OPTYPE"] != DBNull.Value ? Convert.ToInt32(reader["OPTYPE"]) : 0 },
                                             { "operator", reader["OPERATOR"] != DBNull.Value ? Convert.ToInt32(reader["OPERATOR"]) : 0 },
-                                            { "operator_name", operatorName },
-                                            { "parameter", parameter },
-                                            { "sifr", sifrInt }
+                                            { "operator_name", reader["operator_name"] != DBNull.Value ? reader["operator_name"].ToString() : "" },
+                                            { "parameter", reader["PARAMETER"] != DBNull.Value ? reader["PARAMETER"].ToString() : "" },
+                                            { "sifr", reader["SIFR"] != DBNull.Value ? Convert.ToInt32(reader["SIFR"]) : 0 }
                                         });
                                     }
                                 }
@@ -403,9 +396,9 @@ namespace WebRepSyncService {
                     { "dishes", dishesList },
                     { "voids", voidsList },
                     { "payments", paymentsList },
-                    { "discounts", discountsList ?? new List<Dictionary<string, object>>() },
-                    { "orders", ordersList ?? new List<Dictionary<string, object>>() },
-                    { "operationlog", operationLogList ?? new List<Dictionary<string, object>>() },
+                    { "discounts", discountsList },
+                    { "orders", ordersList },
+                    { "operationlog", operationLogList },
                     { "employees", employeesList },
                     { "menuitems", menuItemsList },
                     { "cashgroups", cashGroupsList },
