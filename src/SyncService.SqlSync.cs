@@ -195,185 +195,183 @@ namespace WebRepSyncService {
                     // 7. Pasūtījumu Pozīcijas (SESSIONDISHES)
                     // Voids and the operation log do not hang on the receipts, so these queries run
                     // even when no receipt closed in the window.
-                    {
-                        try {
-                            // The EXISTS clause repeats the receipt filter exactly, so every dish
-                            // sent belongs to a receipt in the same package. If the receipt filter
-                            // changes, this clause must change with it.
-                            string queryDishes = @"
-                                SELECT d.VISIT, d.MIDSERVER, d.UNI, d.SIFR, m.NAME AS dishname,
-                                       d.QUANTITY, d.PRLISTSUM, d.PAYSUM, d.ICREATOR, d.DBSTATUS
-                                FROM SESSIONDISHES d
-                                JOIN MENUITEMS m ON d.SIFR = m.SIFR
-                                WHERE d.DBSTATUS = 0
-                                  AND EXISTS (
-                                      SELECT 1 FROM PRINTCHECKS c
-                                      WHERE c.VISIT = d.VISIT AND c.MIDSERVER = d.MIDSERVER
-                                        AND c.CLOSEDATETIME >= @sinceDate AND c.DBSTATUS = 0
-                                  )";
-                            using (var cmd = new SqlCommand(queryDishes, conn)) {
-                                cmd.CommandTimeout = 30;
-                                cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
-                                using (var reader = cmd.ExecuteReader()) {
-                                    while (reader.Read()) {
-                                        dishesList.Add(new Dictionary<string, object> {
-                                            { "visit", Convert.ToInt64(reader["VISIT"]) },
-                                            { "midserver", Convert.ToInt32(reader["MIDSERVER"]) },
-                                            { "uni", Convert.ToInt64(reader["UNI"]) },
-                                            { "sifr", Convert.ToInt32(reader["SIFR"]) },
-                                            { "dishname", reader["dishname"] != DBNull.Value ? reader["dishname"].ToString() : "" },
-                                            { "quantity", reader["QUANTITY"] != DBNull.Value ? Convert.ToDouble(reader["QUANTITY"]) : 1.0 },
-                                            { "prlistsum", reader["PRLISTSUM"] != DBNull.Value ? Convert.ToDouble(reader["PRLISTSUM"]) : 0.0 },
-                                            { "paysum", reader["PAYSUM"] != DBNull.Value ? Convert.ToDouble(reader["PAYSUM"]) : 0.0 },
-                                            { "icreator", reader["ICREATOR"] != DBNull.Value ? Convert.ToInt32(reader["ICREATOR"]) : 0 },
-                                            { "dbstatus", reader["DBSTATUS"] != DBNull.Value ? Convert.ToInt32(reader["DBSTATUS"]) : 0 }
-                                        });
-                                    }
+                    try {
+                        // The EXISTS clause repeats the receipt filter exactly, so every dish
+                        // sent belongs to a receipt in the same package. If the receipt filter
+                        // changes, this clause must change with it.
+                        string queryDishes = @"
+                            SELECT d.VISIT, d.MIDSERVER, d.UNI, d.SIFR, m.NAME AS dishname,
+                                   d.QUANTITY, d.PRLISTSUM, d.PAYSUM, d.ICREATOR, d.DBSTATUS
+                            FROM SESSIONDISHES d
+                            JOIN MENUITEMS m ON d.SIFR = m.SIFR
+                            WHERE d.DBSTATUS = 0
+                              AND EXISTS (
+                                  SELECT 1 FROM PRINTCHECKS c
+                                  WHERE c.VISIT = d.VISIT AND c.MIDSERVER = d.MIDSERVER
+                                    AND c.CLOSEDATETIME >= @sinceDate AND c.DBSTATUS = 0
+                              )";
+                        using (var cmd = new SqlCommand(queryDishes, conn)) {
+                            cmd.CommandTimeout = 30;
+                            cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
+                            using (var reader = cmd.ExecuteReader()) {
+                                while (reader.Read()) {
+                                    dishesList.Add(new Dictionary<string, object> {
+                                        { "visit", Convert.ToInt64(reader["VISIT"]) },
+                                        { "midserver", Convert.ToInt32(reader["MIDSERVER"]) },
+                                        { "uni", Convert.ToInt64(reader["UNI"]) },
+                                        { "sifr", Convert.ToInt32(reader["SIFR"]) },
+                                        { "dishname", reader["dishname"] != DBNull.Value ? reader["dishname"].ToString() : "" },
+                                        { "quantity", reader["QUANTITY"] != DBNull.Value ? Convert.ToDouble(reader["QUANTITY"]) : 1.0 },
+                                        { "prlistsum", reader["PRLISTSUM"] != DBNull.Value ? Convert.ToDouble(reader["PRLISTSUM"]) : 0.0 },
+                                        { "paysum", reader["PAYSUM"] != DBNull.Value ? Convert.ToDouble(reader["PAYSUM"]) : 0.0 },
+                                        { "icreator", reader["ICREATOR"] != DBNull.Value ? Convert.ToInt32(reader["ICREATOR"]) : 0 },
+                                        { "dbstatus", reader["DBSTATUS"] != DBNull.Value ? Convert.ToInt32(reader["DBSTATUS"]) : 0 }
+                                    });
                                 }
                             }
-                        } catch (Exception eSds) { Log(LogLevel.WARN, "SQL SESSIONDISHES query warning: " + eSds.Message); }
+                        }
+                    } catch (Exception eSds) { Log(LogLevel.WARN, "SQL SESSIONDISHES query warning: " + eSds.Message); }
 
-                        // 8. Dzēstie ēdieni (DISHVOIDS)
-                        try {
-                            // Voids are filtered by their own DATETIME, not by the receipt close
-                            // time. A void can therefore refer to a receipt that is not in this
-                            // package.
-                            string queryVoids = @"
-                                SELECT v.VISIT, v.MIDSERVER, v.UNI, v.SIFR, v.OPENNAME, v.QUANTITY, v.PRLISTSUM,
-                                       v.DATETIME, v.ICREATOR, v.DBSTATUS, v.PRINTCHECKUNI
-                                FROM DISHVOIDS v
-                                WHERE v.DATETIME >= @sinceDate AND v.DBSTATUS = 0";
-                            using (var cmd = new SqlCommand(queryVoids, conn)) {
-                                cmd.CommandTimeout = 20;
-                                cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
-                                using (var reader = cmd.ExecuteReader()) {
-                                    while (reader.Read()) {
-                                        voidsList.Add(new Dictionary<string, object> {
-                                            { "visit", Convert.ToInt64(reader["VISIT"]) },
-                                            { "midserver", Convert.ToInt32(reader["MIDSERVER"]) },
-                                            { "uni", Convert.ToInt64(reader["UNI"]) },
-                                            { "sifr", Convert.ToInt32(reader["SIFR"]) },
-                                            { "openname", reader["OPENNAME"] != DBNull.Value ? reader["OPENNAME"].ToString() : "" },
-                                            { "quantity", reader["QUANTITY"] != DBNull.Value ? Convert.ToDouble(reader["QUANTITY"]) : 1.0 },
-                                            { "prlistsum", reader["PRLISTSUM"] != DBNull.Value ? Convert.ToDouble(reader["PRLISTSUM"]) : 0.0 },
-                                            { "datetime", reader["DATETIME"] == DBNull.Value ? null : Convert.ToDateTime(reader["DATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
-                                            { "icreator", reader["ICREATOR"] != DBNull.Value ? Convert.ToInt32(reader["ICREATOR"]) : 0 },
-                                            { "dbstatus", reader["DBSTATUS"] != DBNull.Value ? Convert.ToInt32(reader["DBSTATUS"]) : 0 },
-                                            { "printcheckuni", reader["PRINTCHECKUNI"] != DBNull.Value ? Convert.ToInt64(reader["PRINTCHECKUNI"]) : 0L }
-                                        });
-                                    }
+                    // 8. Dzēstie ēdieni (DISHVOIDS)
+                    try {
+                        // Voids are filtered by their own DATETIME, not by the receipt close
+                        // time. A void can therefore refer to a receipt that is not in this
+                        // package.
+                        string queryVoids = @"
+                            SELECT v.VISIT, v.MIDSERVER, v.UNI, v.SIFR, v.OPENNAME, v.QUANTITY, v.PRLISTSUM,
+                                   v.DATETIME, v.ICREATOR, v.DBSTATUS, v.PRINTCHECKUNI
+                            FROM DISHVOIDS v
+                            WHERE v.DATETIME >= @sinceDate AND v.DBSTATUS = 0";
+                        using (var cmd = new SqlCommand(queryVoids, conn)) {
+                            cmd.CommandTimeout = 20;
+                            cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
+                            using (var reader = cmd.ExecuteReader()) {
+                                while (reader.Read()) {
+                                    voidsList.Add(new Dictionary<string, object> {
+                                        { "visit", Convert.ToInt64(reader["VISIT"]) },
+                                        { "midserver", Convert.ToInt32(reader["MIDSERVER"]) },
+                                        { "uni", Convert.ToInt64(reader["UNI"]) },
+                                        { "sifr", Convert.ToInt32(reader["SIFR"]) },
+                                        { "openname", reader["OPENNAME"] != DBNull.Value ? reader["OPENNAME"].ToString() : "" },
+                                        { "quantity", reader["QUANTITY"] != DBNull.Value ? Convert.ToDouble(reader["QUANTITY"]) : 1.0 },
+                                        { "prlistsum", reader["PRLISTSUM"] != DBNull.Value ? Convert.ToDouble(reader["PRLISTSUM"]) : 0.0 },
+                                        { "datetime", reader["DATETIME"] == DBNull.Value ? null : Convert.ToDateTime(reader["DATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
+                                        { "icreator", reader["ICREATOR"] != DBNull.Value ? Convert.ToInt32(reader["ICREATOR"]) : 0 },
+                                        { "dbstatus", reader["DBSTATUS"] != DBNull.Value ? Convert.ToInt32(reader["DBSTATUS"]) : 0 },
+                                        { "printcheckuni", reader["PRINTCHECKUNI"] != DBNull.Value ? Convert.ToInt64(reader["PRINTCHECKUNI"]) : 0L }
+                                    });
                                 }
                             }
-                        } catch (Exception eVoids) { Log(LogLevel.WARN, "SQL DISHVOIDS query warning: " + eVoids.Message); }
+                        }
+                    } catch (Exception eVoids) { Log(LogLevel.WARN, "SQL DISHVOIDS query warning: " + eVoids.Message); }
 
-                        // 9. Norēķinu Maksājumi (PAYMENTS)
-                        try {
-                            string queryPayments = @"
-                                SELECT p.VISIT, p.MIDSERVER, p.UNI, COALESCE(cur.NAME, 'Maksājums (' + CAST(p.SIFR AS VARCHAR) + ')') AS paymentname,
-                                       p.BASICSUM AS paysum, p.BASICSUM AS payfiscalsum, c.CLOSEDATETIME AS datetime
-                                FROM PAYMENTS p
-                                JOIN PRINTCHECKS c ON p.VISIT = c.VISIT AND p.MIDSERVER = c.MIDSERVER AND p.PRINTCHECKUNI = c.UNI
-                                LEFT JOIN CURRENCIES cur ON p.SIFR = cur.SIFR
-                                WHERE c.CLOSEDATETIME >= @sinceDate AND p.DBSTATUS = 0 AND c.DBSTATUS = 0";
-                            using (var cmd = new SqlCommand(queryPayments, conn)) {
-                                cmd.CommandTimeout = 20;
-                                cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
-                                using (var reader = cmd.ExecuteReader()) {
-                                    while (reader.Read()) {
-                                        paymentsList.Add(new Dictionary<string, object> {
-                                            { "visit", Convert.ToInt64(reader["VISIT"]) },
-                                            { "midserver", Convert.ToInt32(reader["MIDSERVER"]) },
-                                            { "uni", Convert.ToInt64(reader["UNI"]) },
-                                            { "paymentname", reader["paymentname"] != DBNull.Value ? reader["paymentname"].ToString() : "Maksājums" },
-                                            { "paysum", reader["paysum"] != DBNull.Value ? Convert.ToDouble(reader["paysum"]) : 0.0 },
-                                            { "payfiscalsum", reader["payfiscalsum"] != DBNull.Value ? Convert.ToDouble(reader["payfiscalsum"]) : 0.0 },
-                                            { "datetime", reader["datetime"] == DBNull.Value ? null : Convert.ToDateTime(reader["datetime"]).ToString("yyyy-MM-dd HH:mm:ss") }
-                                        });
-                                    }
+                    // 9. Norēķinu Maksājumi (PAYMENTS)
+                    try {
+                        string queryPayments = @"
+                            SELECT p.VISIT, p.MIDSERVER, p.UNI, COALESCE(cur.NAME, 'Maksājums (' + CAST(p.SIFR AS VARCHAR) + ')') AS paymentname,
+                                   p.BASICSUM AS paysum, p.BASICSUM AS payfiscalsum, c.CLOSEDATETIME AS datetime
+                            FROM PAYMENTS p
+                            JOIN PRINTCHECKS c ON p.VISIT = c.VISIT AND p.MIDSERVER = c.MIDSERVER AND p.PRINTCHECKUNI = c.UNI
+                            LEFT JOIN CURRENCIES cur ON p.SIFR = cur.SIFR
+                            WHERE c.CLOSEDATETIME >= @sinceDate AND p.DBSTATUS = 0 AND c.DBSTATUS = 0";
+                        using (var cmd = new SqlCommand(queryPayments, conn)) {
+                            cmd.CommandTimeout = 20;
+                            cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
+                            using (var reader = cmd.ExecuteReader()) {
+                                while (reader.Read()) {
+                                    paymentsList.Add(new Dictionary<string, object> {
+                                        { "visit", Convert.ToInt64(reader["VISIT"]) },
+                                        { "midserver", Convert.ToInt32(reader["MIDSERVER"]) },
+                                        { "uni", Convert.ToInt64(reader["UNI"]) },
+                                        { "paymentname", reader["paymentname"] != DBNull.Value ? reader["paymentname"].ToString() : "Maksājums" },
+                                        { "paysum", reader["paysum"] != DBNull.Value ? Convert.ToDouble(reader["paysum"]) : 0.0 },
+                                        { "payfiscalsum", reader["payfiscalsum"] != DBNull.Value ? Convert.ToDouble(reader["payfiscalsum"]) : 0.0 },
+                                        { "datetime", reader["datetime"] == DBNull.Value ? null : Convert.ToDateTime(reader["datetime"]).ToString("yyyy-MM-dd HH:mm:ss") }
+                                    });
                                 }
                             }
-                        } catch (Exception ePay) { Log(LogLevel.WARN, "SQL PAYMENTS query warning: " + ePay.Message); }
+                        }
+                    } catch (Exception ePay) { Log(LogLevel.WARN, "SQL PAYMENTS query warning: " + ePay.Message); }
 
-                        // 10. Atlaides (DISCPARTS)
-                        try {
-                            string queryDiscounts = @"
-                                SELECT dp.VISIT, dp.MIDSERVER, dp.SIFR, dp.SUM
-                                FROM DISCPARTS dp
-                                JOIN PRINTCHECKS c ON dp.VISIT = c.VISIT AND dp.MIDSERVER = c.MIDSERVER
-                                WHERE c.CLOSEDATETIME >= @sinceDate AND dp.DBSTATUS = 0";
-                            using (var cmd = new SqlCommand(queryDiscounts, conn)) {
-                                cmd.CommandTimeout = 20;
-                                cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
-                                using (var reader = cmd.ExecuteReader()) {
-                                    while (reader.Read()) {
-                                        discountsList.Add(new Dictionary<string, object> {
-                                            { "visit", Convert.ToInt64(reader["VISIT"]) },
-                                            { "midserver", Convert.ToInt32(reader["MIDSERVER"]) },
-                                            { "sifr", Convert.ToInt32(reader["SIFR"]) },
-                                            { "sum", reader["SUM"] != DBNull.Value ? Convert.ToDouble(reader["SUM"]) : 0.0 }
-                                        });
-                                    }
+                    // 10. Atlaides (DISCPARTS)
+                    try {
+                        string queryDiscounts = @"
+                            SELECT dp.VISIT, dp.MIDSERVER, dp.SIFR, dp.SUM
+                            FROM DISCPARTS dp
+                            JOIN PRINTCHECKS c ON dp.VISIT = c.VISIT AND dp.MIDSERVER = c.MIDSERVER
+                            WHERE c.CLOSEDATETIME >= @sinceDate AND dp.DBSTATUS = 0";
+                        using (var cmd = new SqlCommand(queryDiscounts, conn)) {
+                            cmd.CommandTimeout = 20;
+                            cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
+                            using (var reader = cmd.ExecuteReader()) {
+                                while (reader.Read()) {
+                                    discountsList.Add(new Dictionary<string, object> {
+                                        { "visit", Convert.ToInt64(reader["VISIT"]) },
+                                        { "midserver", Convert.ToInt32(reader["MIDSERVER"]) },
+                                        { "sifr", Convert.ToInt32(reader["SIFR"]) },
+                                        { "sum", reader["SUM"] != DBNull.Value ? Convert.ToDouble(reader["SUM"]) : 0.0 }
+                                    });
                                 }
                             }
-                        } catch (Exception eDisc) { Log(LogLevel.WARN, "SQL DISCPARTS query warning: " + eDisc.Message); }
+                        }
+                    } catch (Exception eDisc) { Log(LogLevel.WARN, "SQL DISCPARTS query warning: " + eDisc.Message); }
 
-                        // 11. Pasūtījumi (ORDERS)
-                        try {
-                            string queryOrders = @"
-                                SELECT o.VISIT, o.MIDSERVER, o.TABLEID
-                                FROM ORDERS o
-                                JOIN PRINTCHECKS c ON o.VISIT = c.VISIT AND o.MIDSERVER = c.MIDSERVER
-                                WHERE c.CLOSEDATETIME >= @sinceDate";
-                            using (var cmd = new SqlCommand(queryOrders, conn)) {
-                                cmd.CommandTimeout = 20;
-                                cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
-                                using (var reader = cmd.ExecuteReader()) {
-                                    while (reader.Read()) {
-                                        ordersList.Add(new Dictionary<string, object> {
-                                            { "visit", Convert.ToInt64(reader["VISIT"]) },
-                                            { "midserver", Convert.ToInt32(reader["MIDSERVER"]) },
-                                            { "tableid", reader["TABLEID"] != DBNull.Value ? Convert.ToInt32(reader["TABLEID"]) : 0 }
-                                        });
-                                    }
+                    // 11. Pasūtījumi (ORDERS)
+                    try {
+                        string queryOrders = @"
+                            SELECT o.VISIT, o.MIDSERVER, o.TABLEID
+                            FROM ORDERS o
+                            JOIN PRINTCHECKS c ON o.VISIT = c.VISIT AND o.MIDSERVER = c.MIDSERVER
+                            WHERE c.CLOSEDATETIME >= @sinceDate";
+                        using (var cmd = new SqlCommand(queryOrders, conn)) {
+                            cmd.CommandTimeout = 20;
+                            cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
+                            using (var reader = cmd.ExecuteReader()) {
+                                while (reader.Read()) {
+                                    ordersList.Add(new Dictionary<string, object> {
+                                        { "visit", Convert.ToInt64(reader["VISIT"]) },
+                                        { "midserver", Convert.ToInt32(reader["MIDSERVER"]) },
+                                        { "tableid", reader["TABLEID"] != DBNull.Value ? Convert.ToInt32(reader["TABLEID"]) : 0 }
+                                    });
                                 }
                             }
-                        } catch (Exception eOrd) { Log(LogLevel.WARN, "SQL ORDERS query warning: " + eOrd.Message); }
+                        }
+                    } catch (Exception eOrd) { Log(LogLevel.WARN, "SQL ORDERS query warning: " + eOrd.Message); }
 
-                        // 12. Sistēmas Operāciju Žurnāls (OPERATIONLOG)
-                        try {
-                            // At most 500 rows, oldest first. With a long gap since the last sync,
-                            // entries after the first 500 are not sent in this run: the next window
-                            // then starts at the 500th entry's time.
-                            string queryLog = @"
-                                SELECT TOP 500 o.MIDSERVER, o.VISIT, o.ORDERIDENT, o.DATETIME, o.OPTYPE,
-                                       o.OPERATOR, COALESCE(e.NAME, 'Operator #' + CAST(o.OPERATOR AS VARCHAR)) AS operator_name,
-                                       o.PARAMETER, o.SIFR
-                                FROM OPERATIONLOG o
-                                LEFT JOIN EMPLOYEES e ON o.OPERATOR = e.SIFR
-                                WHERE o.DATETIME >= @sinceDate AND o.OPTYPE IN (309, 203, 204, 420)
-                                ORDER BY o.DATETIME ASC";
-                            using (var cmd = new SqlCommand(queryLog, conn)) {
-                                cmd.CommandTimeout = 20;
-                                cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
-                                using (var reader = cmd.ExecuteReader()) {
-                                    while (reader.Read()) {
-                                        operationLogList.Add(new Dictionary<string, object> {
-                                            { "midserver", reader["MIDSERVER"] != DBNull.Value ? Convert.ToInt32(reader["MIDSERVER"]) : 0 },
-                                            { "visit", reader["VISIT"] != DBNull.Value ? Convert.ToInt64(reader["VISIT"]) : 0L },
-                                            { "orderident", reader["ORDERIDENT"] != DBNull.Value ? Convert.ToInt32(reader["ORDERIDENT"]) : 0 },
-                                            { "datetime", reader["DATETIME"] == DBNull.Value ? null : Convert.ToDateTime(reader["DATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
-                                            { "optype", reader["OPTYPE"] != DBNull.Value ? Convert.ToInt32(reader["OPTYPE"]) : 0 },
-                                            { "operator", reader["OPERATOR"] != DBNull.Value ? Convert.ToInt32(reader["OPERATOR"]) : 0 },
-                                            { "operator_name", reader["operator_name"] != DBNull.Value ? reader["operator_name"].ToString() : "" },
-                                            { "parameter", reader["PARAMETER"] != DBNull.Value ? reader["PARAMETER"].ToString() : "" },
-                                            { "sifr", reader["SIFR"] != DBNull.Value ? Convert.ToInt32(reader["SIFR"]) : 0 }
-                                        });
-                                    }
+                    // 12. Sistēmas Operāciju Žurnāls (OPERATIONLOG)
+                    try {
+                        // At most 500 rows, oldest first. With a long gap since the last sync,
+                        // entries after the first 500 are not sent in this run: the next window
+                        // then starts at the 500th entry's time.
+                        string queryLog = @"
+                            SELECT TOP 500 o.MIDSERVER, o.VISIT, o.ORDERIDENT, o.DATETIME, o.OPTYPE,
+                                   o.OPERATOR, COALESCE(e.NAME, 'Operator #' + CAST(o.OPERATOR AS VARCHAR)) AS operator_name,
+                                   o.PARAMETER, o.SIFR
+                            FROM OPERATIONLOG o
+                            LEFT JOIN EMPLOYEES e ON o.OPERATOR = e.SIFR
+                            WHERE o.DATETIME >= @sinceDate AND o.OPTYPE IN (309, 203, 204, 420)
+                            ORDER BY o.DATETIME ASC";
+                        using (var cmd = new SqlCommand(queryLog, conn)) {
+                            cmd.CommandTimeout = 20;
+                            cmd.Parameters.AddWithValue("@sinceDate", sinceDate);
+                            using (var reader = cmd.ExecuteReader()) {
+                                while (reader.Read()) {
+                                    operationLogList.Add(new Dictionary<string, object> {
+                                        { "midserver", reader["MIDSERVER"] != DBNull.Value ? Convert.ToInt32(reader["MIDSERVER"]) : 0 },
+                                        { "visit", reader["VISIT"] != DBNull.Value ? Convert.ToInt64(reader["VISIT"]) : 0L },
+                                        { "orderident", reader["ORDERIDENT"] != DBNull.Value ? Convert.ToInt32(reader["ORDERIDENT"]) : 0 },
+                                        { "datetime", reader["DATETIME"] == DBNull.Value ? null : Convert.ToDateTime(reader["DATETIME"]).ToString("yyyy-MM-dd HH:mm:ss") },
+                                        { "optype", reader["OPTYPE"] != DBNull.Value ? Convert.ToInt32(reader["OPTYPE"]) : 0 },
+                                        { "operator", reader["OPERATOR"] != DBNull.Value ? Convert.ToInt32(reader["OPERATOR"]) : 0 },
+                                        { "operator_name", reader["operator_name"] != DBNull.Value ? reader["operator_name"].ToString() : "" },
+                                        { "parameter", reader["PARAMETER"] != DBNull.Value ? reader["PARAMETER"].ToString() : "" },
+                                        { "sifr", reader["SIFR"] != DBNull.Value ? Convert.ToInt32(reader["SIFR"]) : 0 }
+                                    });
                                 }
                             }
-                            if (operationLogList.Count == 500) syncStart = Convert.ToDateTime(operationLogList[499]["datetime"]);
-                        } catch (Exception eLog) { Log(LogLevel.WARN, "SQL OPERATIONLOG query warning: " + eLog.Message); }
-                    }
+                        }
+                        if (operationLogList.Count == 500) syncStart = Convert.ToDateTime(operationLogList[499]["datetime"]);
+                    } catch (Exception eLog) { Log(LogLevel.WARN, "SQL OPERATIONLOG query warning: " + eLog.Message); }
                 }
 
                 // For a periodic run with no new receipts, shifts, voids or log entries, nothing is
