@@ -490,22 +490,19 @@ namespace WebRepSyncService
                 }
                 if (path == "/api/web/test-endpoints")
                 {
-                    var webTestResult = TestWebEndpoints();
-                    SendJsonResponse(resp, webTestResult);
+                    SendJsonResponse(resp, TestWebEndpoints());
                     return;
                 }
 
                 // SQL API Endpoints
                 if (path == "/api/sql/test")
                 {
-                    var sqlTest = TestSqlConnection();
-                    SendJsonResponse(resp, sqlTest);
+                    SendJsonResponse(resp, TestSqlConnection());
                     return;
                 }
                 if (path == "/api/sql/databases")
                 {
-                    var dbsCheck = ScanLocalDatabases();
-                    SendJsonResponse(resp, dbsCheck);
+                    SendJsonResponse(resp, ScanLocalDatabases());
                     return;
                 }
                 if (path == "/api/sql/sync" && req.HttpMethod == "POST")

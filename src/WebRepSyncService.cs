@@ -135,9 +135,7 @@ namespace WebRepSyncService
 
                     var reqDict = new Dictionary<string, object>(parameters ?? new Dictionary<string, object>());
                     reqDict["action"] = action;
-                    var req = serializer.Serialize(reqDict);
-                    
-                    resultJson = RunWorkerDirect(req);
+                    resultJson = RunWorkerDirect(serializer.Serialize(reqDict));
                     var respDict = serializer.Deserialize<Dictionary<string, object>>(resultJson);
                     success = (respDict != null && ((respDict.ContainsKey("ok") && Convert.ToBoolean(respDict["ok"])) || (respDict.ContainsKey("success") && Convert.ToBoolean(respDict["success"]))));
                     if (!success && respDict != null && respDict.ContainsKey("error")) error = Convert.ToString(respDict["error"]);
